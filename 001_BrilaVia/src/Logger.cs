@@ -345,7 +345,7 @@ namespace BrilaVia
       {
         string pureName = !string.IsNullOrWhiteSpace(logFileName) ? logFileName.Substring(0, logFileName.Length - 12) : Assembly.GetEntryAssembly().GetName().Name;
         DirectoryInfo di = new DirectoryInfo(logFilePath);
-        FileInfo[] FileList = di.GetFiles(pureName + "*");
+        FileInfo[] FileList = di.GetFiles(pureName + "*" + Constants.LogExtension);
 
         // Create Archive folder if not exist
         var archivePath = Path.Combine(logFilePath, archiveFolderName);

@@ -208,7 +208,7 @@ namespace CALTETIASecServiceInstaller
                     string reachableMessage = string.Empty;
                     string licenceServerHost = WebserviceManagement.GetHostnameOfWebservice(passedLicenceServerUrl);
 
-                    if (string.IsNullOrWhiteSpace(licenceServerHost) || !WebserviceManagement.IsWebserviceReachable(licenceServerHost, ref reachableMessage, false, false))
+                    if (string.IsNullOrWhiteSpace(licenceServerHost) || !WebserviceManagement.IsWebserviceReachable(licenceServerHost, out reachableMessage, false, false))
                     {
                         missingSettingsMessage = missingSettingsMessage + StringDecryptor.LookupString(2038725940) + Constants.LineBreak;
                     }
