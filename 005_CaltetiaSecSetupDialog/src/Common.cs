@@ -87,7 +87,7 @@ namespace CaltetiaSecSetupDialog
         }
 
         /// <summary>
-        /// Checks the key on the given configuration, then reads the value from a configuration
+        /// Checks the key on the given configuration, then reads the value from the same file,
         /// reopened from config.FilePath through GetCaltetiaSecServiceConfig. A missing key or any
         /// exception yields null.
         /// </summary>
@@ -98,7 +98,7 @@ namespace CaltetiaSecSetupDialog
                 var configPath = config.FilePath;
                 if (CheckConfigKey(config, key))
                 {
-                    Configuration tmpConfig = GetCaltetiaSecServiceConfig(configPath);
+                    Configuration tmpConfig = GetCaltetiaSecServiceConfig(configPath, Path.GetFileName(configPath));
                     return tmpConfig.AppSettings.Settings[key.ToString()].Value;
                 }
             }
