@@ -45,6 +45,8 @@ namespace Security.Tests
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(dir);
             SetupLogger.InstallDir = dir;
+            // The setup log keeps the folder of its first line for the whole process; start as a new process would.
+            typeof(SetupLogger).GetField("fullLogPath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
 
             SetupLogger.WriteLog("first");
             SetupLogger.WriteLog("second");
