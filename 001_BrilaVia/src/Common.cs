@@ -30,17 +30,12 @@ namespace BrilaVia
 
     /// <summary>
     /// Loads the CaltetiaSecService configuration from the given folder, or from this program's base folder.
-    /// A path that names a .config file is cut back to its folder.
     /// </summary>
     public static Configuration GetCaltetiaSecServiceConfig(string path = null)
     {
       if (string.IsNullOrWhiteSpace(path))
       {
         path = AppDomain.CurrentDomain.BaseDirectory;
-      }
-      else if (path.EndsWith(".config"))
-      {
-        path = Path.GetDirectoryName(path);
       }
 
       var map = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(path, Constants.CaltetiaSecConfig) };
@@ -64,13 +59,13 @@ namespace BrilaVia
     }
 
     /// <summary>
-    /// Reads the key from the configuration reopened from config.FilePath. A missing key or any exception yields null.
+    /// Reads the key from the given configuration. A missing key or any exception yields null.
     /// </summary>
     public static string GetConfigValue(Configuration config, Constants.ConfigKey key)
     {
       try
       {
-        var setting = GetCaltetiaSecServiceConfig(config.FilePath).AppSettings.Settings[key.ToString()];
+        var setting = config.AppSettings.Settings[key.ToString()];
         return setting == null ? null : setting.Value;
       }
       catch (Exception ex)
