@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using BrilaVia;
 using Xunit;
 
@@ -24,6 +25,25 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void FailingEncryptionWhileDebugLoggingGivesNull()
+        {
+            var secret = typeof(CaltetiaCryptography).GetField("sharedSecret", BindingFlags.NonPublic | BindingFlags.Static);
+            object secretBefore = secret.GetValue(null);
+            bool? debugBefore = Logger.IsDebugActive;
+            secret.SetValue(null, null); // every key derivation fails, the logging of that failure too
+            Logger.IsDebugActive = true;
+            try
+            {
+                Assert.Null(CaltetiaCryptography.EncryptToString("DeactivateSecurity"));
+            }
+            finally
+            {
+                secret.SetValue(null, secretBefore);
+                Logger.IsDebugActive = debugBefore;
+            }
+        }
+
+        [Fact]
         public void LogInfoWritesDatedLineIntoDailyFile()
         {
             string marker = "info " + Guid.NewGuid();
@@ -37,6 +57,40 @@ namespace Security.Tests
                     Constants.GeneralName + DateTime.Now.ToString("yyyyMMdd") + ".log");
             string line = Array.Find(File.ReadAllLines(logFile), l => l.Contains(marker));
             Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), line);
+        }
+
+        [Fact]
+        public void DeleteTempFilesTakesOnlyThisProgramsOldLogs()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            string program = "P" + Guid.NewGuid().ToString("N");
+            var logFileName = typeof(Logger).GetField("logFileName", BindingFlags.NonPublic | BindingFlags.Static);
+            object logFileNameBefore = logFileName.GetValue(null);
+            logFileName.SetValue(null, program + DateTime.Now.ToString("yyyyMMdd") + ".log");
+            string[] files =
+            {
+                Path.Combine(dir, program + "20200101.log"), Path.Combine(Path.GetTempPath(), program + "20200102.log"),
+                Path.Combine(dir, program + ".exe.config"), Path.Combine(Path.GetTempPath(), program + ".tmp")
+            };
+            foreach (string file in files)
+            {
+                File.WriteAllText(file, "");
+                // Mono on Linux takes the earlier of change and write time as creation time.
+                File.SetCreationTime(file, DateTime.Now.AddDays(-10));
+                File.SetLastWriteTime(file, DateTime.Now.AddDays(-10));
+            }
+            try
+            {
+                Logger.DeleteTempFiles(dir);
+            }
+            finally
+            {
+                logFileName.SetValue(null, logFileNameBefore);
+            }
+
+            Assert.Equal(new[] { false, false, true, true }, Array.ConvertAll(files, File.Exists));
+            File.Delete(files[3]);
         }
 
         [Fact]

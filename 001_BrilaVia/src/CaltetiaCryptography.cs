@@ -15,6 +15,12 @@ namespace BrilaVia
     private static readonly string saltValue = Constants.CryptographySalt; // <-- Usually should be stored in a separate, encrypted config file.
 
     /// <summary>
+    /// Set while an encryption failure is logged: that log is encrypted too, and a second failure is not logged again.
+    /// </summary>
+    [ThreadStatic]
+    private static bool isLoggingEncryptFailure;
+
+    /// <summary>
     /// Encrypts the specified string.
     /// </summary>
     /// <param name="dataToEncrypt">The data to encrypt.</param>
@@ -57,7 +63,12 @@ namespace BrilaVia
       }
       catch (Exception ex)
       {
-        Logger.LogInternOrEncryptedDebug(ex.ToString());
+        if (!isLoggingEncryptFailure)
+        {
+          isLoggingEncryptFailure = true;
+          Logger.LogInternOrEncryptedDebug(ex.ToString());
+          isLoggingEncryptFailure = false;
+        }
         return null;
       }
     }

@@ -200,6 +200,7 @@ namespace BrilaVia
         // exception while writing to default path
         // try to write in fallback path
         logPath = LogFilePath();
+        Common.Write2File(logPath, msg);
       }
     }
 
@@ -254,24 +255,28 @@ namespace BrilaVia
 
     public static void DeleteTempFiles(string rootFolderPath)
     {
-      string allFilesMask = "*.*";
+      // Only this program's own log files
+      string pureName = !string.IsNullOrWhiteSpace(logFileName) ? logFileName.Substring(0, logFileName.Length - 12) : Assembly.GetEntryAssembly().GetName().Name;
+      string logFilesMask = pureName + "*" + Constants.LogExtension;
       // Root
-      foreach (var file in Directory.GetFiles(rootFolderPath, allFilesMask))
+      foreach (var file in Directory.GetFiles(rootFolderPath, logFilesMask))
       {
         FileInfo fileInfo = new FileInfo(file);
         if (fileInfo.CreationTime < DateTime.Now.AddDays(-3))
         {
-          fileInfo.Delete();
+          try { fileInfo.Delete(); }
+          catch { }
         }
       }
 
       // Temp
-      foreach (var file in Directory.GetFiles(Path.GetTempPath(), allFilesMask))
+      foreach (var file in Directory.GetFiles(Path.GetTempPath(), logFilesMask))
       {
         FileInfo fileInfo = new FileInfo(file);
         if (fileInfo.CreationTime < DateTime.Now.AddDays(-3))
         {
-          fileInfo.Delete();
+          try { fileInfo.Delete(); }
+          catch { }
         }
       }
     }
