@@ -33,6 +33,22 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void FailingEncryptionOfTheSetupLogThrowsOnce()
+        {
+            var key = typeof(CaltetiaCryptography).GetField("AES_Key", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            object keyBefore = key.GetValue(null);
+            key.SetValue(null, null); // every key derivation fails, the logging of that failure too
+            try
+            {
+                Assert.Throws<ArgumentNullException>(() => SetupLogger.WriteEncryptedLog("setup step failed"));
+            }
+            finally
+            {
+                key.SetValue(null, keyBefore);
+            }
+        }
+
+        [Fact]
         public void Write2FileAppends()
         {
             string file = Path.Combine(dir, "out.txt");

@@ -16,6 +16,13 @@ namespace CaltetiaSecSetupDialog
         private static readonly string AES_IV = "<AES_IV_PLACEHOLDER>";
 
         /// <summary>
+        /// Set while an encryption failure is logged: that log is encrypted too, and a second
+        /// failure is not logged again.
+        /// </summary>
+        [ThreadStatic]
+        private static bool isLoggingEncryptFailure;
+
+        /// <summary>
         /// encrypt the dataToEncrypt using pre-defined 
         /// keys and return the byte encrpty string
         /// </summary>
@@ -76,8 +83,14 @@ namespace CaltetiaSecSetupDialog
             }
             catch (Exception ex)
             {
-                // Any failure, including null input, is logged and reported as null.
-                SetupLogger.WriteEncryptedLog(ex.ToString());
+                // Any failure, including null input, is logged and reported as null. When the
+                // encryption of that log fails too, its exception leaves this method.
+                if (!isLoggingEncryptFailure)
+                {
+                    isLoggingEncryptFailure = true;
+                    try { SetupLogger.WriteEncryptedLog(ex.ToString()); }
+                    finally { isLoggingEncryptFailure = false; }
+                }
                 return null;
             }
         }
