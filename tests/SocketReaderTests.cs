@@ -1,21 +1,39 @@
+using System;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Security.Tests
 {
     public class SocketReaderTests
     {
-        [Fact]
-        public void DebugBuildAnswersEachMessageAndStopClosesTheConnection()
+        // The server side of a connected loopback socket; client is the other end.
+        private static Socket Accept(out TcpClient client)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            using (var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+            client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            var socket = listener.AcceptSocket();
+            listener.Stop();
+            return socket;
+        }
+
+        private static bool ClosesWithin5s(SocketReader reader)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!reader.IsClosed() && watch.ElapsedMilliseconds < 5000) Thread.Sleep(50);
+            return reader.IsClosed();
+        }
+
+        [Fact]
+        public void DebugBuildAnswersEachMessageAndStopClosesTheConnection()
+        {
+            var reader = new SocketReader(Accept(out TcpClient client));
+            using (client)
             {
-                var reader = new SocketReader(listener.AcceptSocket());
-                listener.Stop();
                 reader.Start();
                 var stream = client.GetStream();
                 stream.ReadTimeout = 5000;
@@ -30,6 +48,23 @@ namespace Security.Tests
                 Assert.True(reader.IsClosed());
                 Assert.Equal(0, stream.Read(reply, 0, 2));
             }
+        }
+
+        [Fact]
+        public void PeerCloseOrClosedSocketEndsTheClient()
+        {
+            var reader = new SocketReader(Accept(out TcpClient client));
+            reader.Start();
+            client.Close();
+            Assert.True(ClosesWithin5s(reader));
+
+            // As when Stop closes the socket between two reads.
+            var closed = Accept(out client);
+            closed.Close();
+            client.Close();
+            var readerOfClosed = new SocketReader(closed);
+            readerOfClosed.Start();
+            Assert.True(ClosesWithin5s(readerOfClosed));
         }
     }
 }

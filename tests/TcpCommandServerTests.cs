@@ -68,6 +68,16 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void RestartOnAPortInUseReportsFailure()
+        {
+            var second = new TcpCommandServer(); // 127.0.0.1:12000 is the fixture's
+            Assert.False(second.IsServerStarted());
+            Assert.False(second.TryRestart());
+            typeof(TcpCommandServer).GetField("_server", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(second, null);
+            Assert.False(second.TryRestart()); // with no server yet, TryRestart makes a new one
+        }
+
+        [Fact]
         public void WrongConfirmOrUnknownWordGetsNoColour()
         {
             Assert.Equal("", Ask("WrongApp", "Red", out _));

@@ -21,22 +21,24 @@ public static partial class SessionInfo
         string tmp = string.Empty;
         try
         {
-            var search = new ManagementObjectSearcher(
-                "Select * from Win32_ComputerSystem");
-            ManagementObjectCollection managementObjectCollection = search.Get();
-            ManagementBaseObject managementBaseObject = null;
-            if (managementObjectCollection != null)
+            using (var search = new ManagementObjectSearcher(
+                "Select * from Win32_ComputerSystem"))
+            using (ManagementObjectCollection managementObjectCollection = search.Get())
             {
-                managementBaseObject =
-                    managementObjectCollection.Cast<ManagementBaseObject>()
-                        .First();
-                if (managementBaseObject != null)
-                    try { tmp = managementBaseObject[("UserName")].ToString(); }
-                    catch
-                    {
-                    }
+                ManagementBaseObject managementBaseObject = null;
+                if (managementObjectCollection != null)
+                {
+                    managementBaseObject =
+                        managementObjectCollection.Cast<ManagementBaseObject>()
+                            .First();
+                    if (managementBaseObject != null)
+                        try { tmp = managementBaseObject[("UserName")].ToString(); }
+                        catch
+                        {
+                        }
+                }
+                if (!string.IsNullOrWhiteSpace(tmp)) { tmp = Path.GetFileName(tmp); }
             }
-            if (!string.IsNullOrWhiteSpace(tmp)) { tmp = Path.GetFileName(tmp); }
         }
         catch (Exception exc) { Logger.LogException(exc); }
         return tmp;
@@ -51,19 +53,21 @@ public static partial class SessionInfo
             if (
                 WTSQuerySessionInformation(IntPtr.Zero, session,
                     WtsInfoClass.WTSUserName, out IntPtr buffer,
-                    out int bytesReturned) && bytesReturned > 1)
+                    out int bytesReturned))
             {
-                userName = Marshal.PtrToStringAnsi(buffer);
+                if (bytesReturned > 1)
+                    userName = Marshal.PtrToStringAnsi(buffer);
                 WTSFreeMemory(buffer);
-                if (includeDomain)
+                if (includeDomain && bytesReturned > 1)
                     if (
                         WTSQuerySessionInformation(IntPtr.Zero, session,
                             WtsInfoClass.WTSDomainName,
-                            out buffer, out bytesReturned) && bytesReturned > 1
+                            out buffer, out bytesReturned)
                     )
                     {
-                        userName =
-                            $"{Marshal.PtrToStringAnsi(buffer)}@{userName}";
+                        if (bytesReturned > 1)
+                            userName =
+                                $"{Marshal.PtrToStringAnsi(buffer)}@{userName}";
                         WTSFreeMemory(buffer);
                     }
             }

@@ -55,7 +55,7 @@ public sealed class SocketReader
                         _sock.Send(Encoding.ASCII.GetBytes(data));
                 }
             }
-            catch (SocketException se)
+            catch (Exception se)
             {
                 Logger.LogExceptionEncrypted(se);
 
@@ -107,6 +107,13 @@ public sealed class SocketReader
     {
         var data = new byte[RecvBufSize];
         int count = _sock.Receive(data);
+        if (count == 0)
+        {
+            // the peer closed the connection
+            _stopClient = true;
+            _isTimedOut = true;
+            return;
+        }
         string msg = Encoding.ASCII.GetString(data, 0, count);
         _sb.Append(msg + Environment.NewLine);
         Logger.LogInfoEncrypted(_sb.ToString());

@@ -61,7 +61,7 @@ public sealed class TcpCommandServer
             {
                 StartServer();
             }
-            return true;
+            return IsServerStarted();
         }
         catch (Exception ex)
         {
