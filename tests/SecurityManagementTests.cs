@@ -104,10 +104,9 @@ namespace Security.Tests
         [Fact]
         public void IpRangeLiesAroundTheReachableWebservice()
         {
-            // IsWebserviceReachable asks http://<host>, that is port 80.
-            using (new LocalWebservice(80))
+            using (var webservice = new LocalWebservice(0))
             {
-                Assert.Equal("0.0.0.0 - 127.0.0.0 and 127.0.0.2 - 255.255.255.255", WebserviceManagement.GetIpRange("127.0.0.1:8443"));
+                Assert.Equal("0.0.0.0 - 127.0.0.0 and 127.0.0.2 - 255.255.255.255", WebserviceManagement.GetIpRange("127.0.0.1:" + webservice.Port));
             }
             Assert.Equal("Error while getting allowed IP range. Please check the file!", WebserviceManagement.GetIpRange(""));
         }

@@ -183,7 +183,7 @@ namespace SecurityManagement
                     Thread.Sleep(1000);
                     return EnableIpv6NetworkAdapters(out msg, true);
                 }
-                else if ((attemptedAdapters == 0 && numberOfAdaptersToEnable == 0) || GetActiveIpv6NetworkAdapters().Count() >= numberOfAdaptersToEnable)
+                else if (!hadErrors && ((attemptedAdapters == 0 && numberOfAdaptersToEnable == 0) || GetActiveIpv6NetworkAdapters().Count() >= numberOfAdaptersToEnable))
                 {
                     ManageStoredNetworkAdapters(new List<string>());
                     Logger.LogInfoEncrypted("Successfully enabled all disabled adapters.");

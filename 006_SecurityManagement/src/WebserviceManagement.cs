@@ -162,7 +162,8 @@ namespace SecurityManagement
                     throw new Exception(msg);
                 }
 
-                if (!IsWebserviceReachable(GetHostnameOfWebservice(webserviceWithoutPort), out msg))
+                // the webservice's host name with the port part of its url, if any
+                if (!IsWebserviceReachable(GetHostnameOfWebservice(webserviceWithoutPort) + webserviceUrl.Substring(webserviceWithoutPort.Length), out msg))
                 {
                     msg = "The webservice could not be reached.";
                     throw new Exception(msg);

@@ -357,7 +357,8 @@ namespace SecurityManagement
 
                 string msg3;
                 var bCaptiveOnline = WebserviceManagement.IsWebserviceReachable(
-                    WebserviceManagement.GetHostnameOfWebservice(webServiceUrl), out msg3, true, true);
+                    WebserviceManagement.GetHostnameOfWebservice(webServiceUrl) +
+                    webServiceUrl?.Substring(WebserviceManagement.GetWebserviceUrlWithoutPort(webServiceUrl, out _).Length), out msg3, true, true);
                 msg += msg3;
                 var bOutbound = false;
                 string msg2;
