@@ -115,14 +115,15 @@ namespace BrilaVia
     /// <returns>true when the service is absent, not running or stopped within 3000 ms</returns>
     public static bool StopCaltetiaSecService(ref string msg)
     {
+      ServiceController[] services = null;
       try
       {
-        var caltetiaSecService = ServiceController.GetServices().FirstOrDefault(service => service.ServiceName == Constants.ServiceName);
+        services = ServiceController.GetServices();
+        var caltetiaSecService = services.FirstOrDefault(service => service.ServiceName == Constants.ServiceName);
         if (caltetiaSecService != null && caltetiaSecService.Status == ServiceControllerStatus.Running)
         {
           caltetiaSecService.Stop();
           caltetiaSecService.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(3000));
-          caltetiaSecService.Dispose();
         }
         return true;
       }
@@ -131,6 +132,10 @@ namespace BrilaVia
         Logger.LogExceptionEncrypted(ex);
         msg = ex.ToString();
         return false;
+      }
+      finally
+      {
+        foreach (var service in services ?? new ServiceController[0]) service.Dispose();
       }
     }
 
@@ -185,6 +190,7 @@ namespace BrilaVia
     public static string ExecuteCommand(string command)
     {
       string msg = "";
+      var msgLock = new object();
       var pInfo = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c " + command)
       {
         CreateNoWindow = true,
@@ -194,9 +200,10 @@ namespace BrilaVia
       };
       using (var cmd = System.Diagnostics.Process.Start(pInfo))
       {
-        cmd.OutputDataReceived += (sender, e) => msg += string.IsNullOrEmpty(e.Data) ? "" : "output>>" + e.Data;
+        // the handlers run on different threads
+        cmd.OutputDataReceived += (sender, e) => { lock (msgLock) msg += string.IsNullOrEmpty(e.Data) ? "" : "output>>" + e.Data; };
         cmd.BeginOutputReadLine();
-        cmd.ErrorDataReceived += (sender, e) => msg += string.IsNullOrEmpty(e.Data) ? "" : "error>>:" + e.Data;
+        cmd.ErrorDataReceived += (sender, e) => { lock (msgLock) msg += string.IsNullOrEmpty(e.Data) ? "" : "error>>:" + e.Data; };
         cmd.BeginErrorReadLine();
         cmd.WaitForExit();
         msg += cmd.ExitCode == 0 ? "" : string.Format("ExitCode: {0}", cmd.ExitCode);

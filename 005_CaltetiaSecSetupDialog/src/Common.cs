@@ -124,9 +124,9 @@ namespace CaltetiaSecSetupDialog
             // 3000 ms. A failed Stop or a WaitForStatus timeout throws, is logged, and comes back
             // as false with the exception text in msg.
             msg = string.Empty;
+            ServiceController caltetiaSecService = null;
             try
             {
-                ServiceController caltetiaSecService;
                 if (DoesCaltetiaSecServiceExist(out caltetiaSecService))
                 {
                     TimeSpan timeout = TimeSpan.FromMilliseconds(3000);
@@ -137,7 +137,6 @@ namespace CaltetiaSecSetupDialog
                     {
                         caltetiaSecService.Stop();
                         caltetiaSecService.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                        caltetiaSecService.Dispose();
                     }
                 }
                 return true;
@@ -147,6 +146,10 @@ namespace CaltetiaSecSetupDialog
                 SetupLogger.WriteEncryptedLog(ex.ToString());
                 msg = ex.ToString();
                 return false;
+            }
+            finally
+            {
+                caltetiaSecService?.Dispose();
             }
         }
 
@@ -184,6 +187,9 @@ namespace CaltetiaSecSetupDialog
             // The service name is matched with an ordinal, case-sensitive comparison.
             ServiceController[] services = ServiceController.GetServices();
             caltetiaSecService = services.FirstOrDefault(service => service.ServiceName == "CaltetiaSecService");
+            // Only the returned controller stays open.
+            foreach (ServiceController service in services)
+                if (service != caltetiaSecService) service.Dispose();
             if (caltetiaSecService != null)
                 return true;
             else
@@ -265,13 +271,14 @@ namespace CaltetiaSecSetupDialog
                 RedirectStandardOutput = true
             };
             var cmd = System.Diagnostics.Process.Start(pInfo);
+            var msgLock = new object();
 
             // Each non-empty line is appended with an output>> or error>>: prefix and no
             // separator, so the result is one run-on string. The handlers are attached before the
-            // asynchronous reads begin.
-            cmd.OutputDataReceived += (sender, e) => msg += string.IsNullOrEmpty(e.Data) ? "" : "output>>" + e.Data;
+            // asynchronous reads begin, and they run on different threads, so each append locks.
+            cmd.OutputDataReceived += (sender, e) => { lock (msgLock) msg += string.IsNullOrEmpty(e.Data) ? "" : "output>>" + e.Data; };
             cmd.BeginOutputReadLine();
-            cmd.ErrorDataReceived += (sender, e) => msg += string.IsNullOrEmpty(e.Data) ? "" : "error>>:" + e.Data;
+            cmd.ErrorDataReceived += (sender, e) => { lock (msgLock) msg += string.IsNullOrEmpty(e.Data) ? "" : "error>>:" + e.Data; };
             cmd.BeginErrorReadLine();
             // The parameterless WaitForExit also waits until the redirected streams are drained,
             // so msg is complete before the exit code is added. No output with exit code 2 gives
