@@ -91,6 +91,7 @@ namespace Security.Tests
 
             Assert.Equal(new[] { false, false, true, true }, Array.ConvertAll(files, File.Exists));
             File.Delete(files[3]);
+            Directory.Delete(dir, true);
         }
 
         [Fact]
