@@ -204,11 +204,11 @@ namespace BrilaVia
       }
     }
 
-    private static string LogFilePath(bool isNotDelete)
+    private static string LogFilePath(bool isNewDay)
     {
       try
       {
-        if (isNotDelete)
+        if (isNewDay)
         {
           CleanUpArchiveLogFiles();
           logFileName = null;
@@ -332,7 +332,7 @@ namespace BrilaVia
           {
             try
             {
-              if (fi.CreationTime < DateTime.Now.AddDays(-(30)))
+              if (fi.CreationTime < DateTime.Now.AddDays(-30))
               {
                 fi.Delete();
               }
@@ -382,10 +382,10 @@ namespace BrilaVia
     /// <summary>
     /// Sets the tracing, unless it has already been set.
     /// </summary>
-    /// <param name="isTracingyActive">Whether tracing should be active.</param>
-    public static void SetTracing(bool isTracingyActive)
+    /// <param name="isTracingActive">Whether tracing should be active.</param>
+    public static void SetTracing(bool isTracingActive)
     {
-      IsTraceLogActive = IsTraceLogActive.HasValue ? IsTraceLogActive.Value : isTracingyActive;
+      IsTraceLogActive = IsTraceLogActive.HasValue ? IsTraceLogActive.Value : isTracingActive;
     }
   }
 }
