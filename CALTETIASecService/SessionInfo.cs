@@ -16,9 +16,9 @@ public static partial class SessionInfo
     [DllImport("Wtsapi32.dll")]
     private static extern void WTSFreeMemory(IntPtr pMemory);
 
-    public static string GetManagementFileName()
+    public static string GetManagementUserName()
     {
-        string tmp = string.Empty;
+        string userName = string.Empty;
         try
         {
             using (var search = new ManagementObjectSearcher(
@@ -32,16 +32,16 @@ public static partial class SessionInfo
                         managementObjectCollection.Cast<ManagementBaseObject>()
                             .First();
                     if (managementBaseObject != null)
-                        try { tmp = managementBaseObject[("UserName")].ToString(); }
+                        try { userName = managementBaseObject["UserName"].ToString(); }
                         catch
                         {
                         }
                 }
-                if (!string.IsNullOrWhiteSpace(tmp)) { tmp = Path.GetFileName(tmp); }
+                if (!string.IsNullOrWhiteSpace(userName)) { userName = Path.GetFileName(userName); }
             }
         }
         catch (Exception exc) { Logger.LogException(exc); }
-        return tmp;
+        return userName;
     }
 
     public static string GetSessionUserName(int session,

@@ -51,13 +51,12 @@ public sealed class SocketReader
                 Receive();
                 if (Common.IsDebug)
                 {
-                    string data = ":D";
-                        _sock.Send(Encoding.ASCII.GetBytes(data));
+                    _sock.Send(Encoding.ASCII.GetBytes(":D"));
                 }
             }
-            catch (Exception se)
+            catch (Exception ex)
             {
-                Logger.LogExceptionEncrypted(se);
+                Logger.LogExceptionEncrypted(ex);
 
                 _stopClient = true;
                 _isTimedOut = true;

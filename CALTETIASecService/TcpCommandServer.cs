@@ -123,25 +123,25 @@ public sealed class TcpCommandServer
             CaltetiaCryptography.DecryptFromString(enc);
         string conf = CreateConfirmText();
         int confLength = conf.Length;
-        bool isTrue = string.Compare(decrypted.Substring(0,
+        bool isConfirmed = string.Compare(decrypted.Substring(0,
                 confLength), conf,
             StringComparison.OrdinalIgnoreCase) == 0;
-        if (isTrue)
+        if (isConfirmed)
         {
             int index = decrypted.Length - confLength;
-            dec = decrypted.Substring(confLength++, index);
-            return isTrue;
+            dec = decrypted.Substring(confLength, index);
+            return isConfirmed;
         }
         Logger.LogWarningEncrypted(
             "isMessageOk()...NOT confirmed Encrypted...");
-        return isTrue;
+        return isConfirmed;
     }
 
     private string CreateConfirmText()
     {
         return
             CaltetiaCryptography.GetHashedString(
-                Constants.AppName + GetDayMonth());
+                Constants.AppName + GetTimeFigure());
     }
 
     private string HandleReceivedMsg(string txt)
@@ -152,7 +152,7 @@ public sealed class TcpCommandServer
             string decrypted;
             if (IsMessageOk(txt, out decrypted) && !string.IsNullOrWhiteSpace(decrypted))
             {
-                response = Constants.ServiceName + GetDayMonth();
+                response = Constants.ServiceName + GetTimeFigure();
                 response = CaltetiaCryptography.GetHashedString(response);
                 if (decrypted == Constants.DeactivateSecurity)
                 {
@@ -162,8 +162,7 @@ public sealed class TcpCommandServer
                 }
                 else
                 {
-                    string test = ColourChart.Colours[decrypted];
-                    response += test;
+                    response += ColourChart.Colours[decrypted];
                 }
                 response = CaltetiaCryptography.EncryptToString(response);
             }
@@ -182,7 +181,7 @@ public sealed class TcpCommandServer
         return response;
     }
 
-    private int GetDayMonth()
+    private int GetTimeFigure()
     {
         return checked(DateTime.Now.Year + DateTime.Now.Month * DateTime.Now.Day +
                DateTime.Now.Hour * DateTime.Now.Minute);
