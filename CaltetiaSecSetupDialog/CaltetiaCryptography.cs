@@ -13,7 +13,7 @@ namespace CaltetiaSecSetupDialog
     public static class CaltetiaCryptography
     {
         private static readonly string AES_Key = "<AES_KEY_PLACEHOLDER>";
-        private static readonly string AES_IV = "<AES_IV_PLACEHOLDER>";
+        private static readonly string AES_Salt = "<AES_IV_PLACEHOLDER>";
 
         /// <summary>
         /// Set while an encryption failure is logged: that log is encrypted too, and a second
@@ -24,7 +24,7 @@ namespace CaltetiaSecSetupDialog
 
         /// <summary>
         /// encrypt the dataToEncrypt using pre-defined 
-        /// keys and return the byte encrpty string
+        /// keys and return the encrypted string
         /// </summary>
         /// <param name="dataToEncrypt"></param>
         /// <returns>encrypted string</returns>
@@ -39,7 +39,7 @@ namespace CaltetiaSecSetupDialog
         /// encode dataToEncrypt using Advanced encryption Standard
         /// </summary>
         /// <param name="dataToEncrypt"></param>
-        /// <returns>encrtpted string, 
+        /// <returns>encrypted string, 
         /// if an error occurs return null</returns>
         public static byte[] Encrypt(string dataToEncrypt)
         {
@@ -47,7 +47,7 @@ namespace CaltetiaSecSetupDialog
             {
                 // The second string, taken as UTF-16 bytes, serves as the salt, so the derivation
                 // is the same on every call.
-                using (var key = new Rfc2898DeriveBytes(AES_Key, Encoding.Unicode.GetBytes(AES_IV)))
+                using (var key = new Rfc2898DeriveBytes(AES_Key, Encoding.Unicode.GetBytes(AES_Salt)))
                 using (var aesManaged = new AesManaged())
                 {
                     // AesManaged defaults to a 256-bit key and a 128-bit block, so 32 bytes are
@@ -56,7 +56,6 @@ namespace CaltetiaSecSetupDialog
                     aesManaged.Key = key.GetBytes(aesManaged.KeySize / 8);
                     key.Reset();
                     aesManaged.IV = key.GetBytes(aesManaged.BlockSize / 8);
-                    byte[] result;
                     // Create a temporary MemoryStream variable
                     // to store the data as it is encrypted.
                     using (var outputStream = new MemoryStream())
@@ -76,9 +75,8 @@ namespace CaltetiaSecSetupDialog
                             // which Base64 turns into 24 characters.
                             cryptoStream.FlushFinalBlock();
                         }
-                        result = outputStream.ToArray();
+                        return outputStream.ToArray();
                     }
-                    return result;
                 }
             }
             catch (Exception ex)

@@ -71,7 +71,7 @@ namespace CaltetiaSecSetupDialog
 
 
         #endregion
-        #region varibale declaration
+        #region variable declaration
         private System.Windows.Forms.ProgressBar pBInstall;
         #endregion
 

@@ -76,7 +76,7 @@ namespace CaltetiaSecSetupDialog
                         // Registry.GetValue returns null when the key is missing, so ToString
                         // throws and the catch falls back to the default folder. A missing value
                         // name yields the empty default instead.
-                        installPath = Registry.GetValue(Constants.CaltetiaSecServiceRegistryKey, Constants.CaltetiaSecServiceRegsitryValueName, "").ToString();
+                        installPath = Registry.GetValue(Constants.CaltetiaSecServiceRegistryKey, Constants.CaltetiaSecServiceRegistryValueName, "").ToString();
 
                         // remove quotes if locations contains spaces
                         if (installPath.Contains("\""))
@@ -88,7 +88,7 @@ namespace CaltetiaSecSetupDialog
                     }
                     catch (Exception ex)
                     {
-                        SetupLogger.WriteLog($"Error beim Auslesen des Registry Keys");
+                        SetupLogger.WriteLog("Error beim Auslesen des Registry Keys");
                         SetupLogger.WriteEncryptedLog(ex.ToString());
                         installPath = Common.GetDefaultInstallDirectory();
                     }
@@ -210,7 +210,6 @@ namespace CaltetiaSecSetupDialog
                 }
 
                 var configFilePath = config.FilePath;
-                config = null;
 
                 // The backup is taken even when values were missing. Only the main file is backed
                 // up, never a backup that was read, and File.Copy overwrites an older backup.
@@ -264,18 +263,18 @@ namespace CaltetiaSecSetupDialog
                 pBInstall.Value = 3 * stepSize;
 
                 var identifyingNumber = string.Empty;
-                using (PowerShell result = PowerShell.Create())
+                using (PowerShell powerShell = PowerShell.Create())
                 {
                     // Queries installed MSI products through the WMI Win32_Product class, filtered
                     // by product name; the first error the pipeline reports is rethrown.
-                    result.AddCommand("get-wmiobject")
+                    powerShell.AddCommand("get-wmiobject")
                         .AddParameter("Class", "Win32_Product")
                         .AddParameter("Filter", "name ='CaltetiaSecService'");
 
-                    var psObject = result.Invoke();
-                    if (result.HadErrors)
+                    var psObject = powerShell.Invoke();
+                    if (powerShell.HadErrors)
                     {
-                        throw result.Streams.Error.ElementAt(0).Exception;
+                        throw powerShell.Streams.Error.ElementAt(0).Exception;
                     }
 
                     // Takes the IdentifyingNumber, the product code, of the first returned product

@@ -190,10 +190,7 @@ namespace CaltetiaSecSetupDialog
             // Only the returned controller stays open.
             foreach (ServiceController service in services)
                 if (service != caltetiaSecService) service.Dispose();
-            if (caltetiaSecService != null)
-                return true;
-            else
-                return false;
+            return caltetiaSecService != null;
         }
         #endregion
 

@@ -13,7 +13,7 @@ namespace CaltetiaSecSetupDialog
         /// ImagePath may hold the executable path wrapped in quotes, which PrepareCaltetiaSecInstall
         /// strips.
         /// </summary>
-        public static readonly string CaltetiaSecServiceRegsitryValueName = "ImagePath";
+        public static readonly string CaltetiaSecServiceRegistryValueName = "ImagePath";
 
         /// <summary>
         /// Name of used config file

@@ -39,7 +39,7 @@ namespace CaltetiaSecSetupDialog
             // 001: Kein Installationsverzeichnis gegeben
             // 004: Unbestimmter Fehlercode
 
-            var errorMsg = $"Setup-Log konnte nicht geschrieben werden. ";
+            var errorMsg = "Setup-Log konnte nicht geschrieben werden. ";
             var errorToShow = "";
 
             try
