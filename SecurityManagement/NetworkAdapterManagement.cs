@@ -277,7 +277,7 @@ namespace SecurityManagement
         {
             try
             {
-                string adapterList = string.Join(';'.ToString(), current);
+                string adapterList = string.Join(";", current);
                 if (Common.SetCaltetiaSecServiceConfigValue(Constants.ConfigKey.DisabledAdapters, adapterList))
                 {
                     return ReadAdaptersStoredInConfig().IsNotNullOrEmptyList();

@@ -128,11 +128,11 @@ namespace SecurityManagement
 
             if (next)
             {
-                nextIp = BitConverter.GetBytes(Convert.ToUInt32((lastIp + 1)));
+                nextIp = BitConverter.GetBytes(lastIp + 1);
             }
             else
             {
-                nextIp = BitConverter.GetBytes(Convert.ToUInt32((lastIp - 1)));
+                nextIp = BitConverter.GetBytes(lastIp - 1);
             }
 
             return string.Join(Constants.PointDivider, nextIp.Reverse());
@@ -143,7 +143,7 @@ namespace SecurityManagement
             string msg = string.Empty;
             string lowerIP;
             string allowedIP = string.Empty;
-            bool errorOccured = false;
+            bool errorOccurred = false;
 
             try
             {
@@ -199,11 +199,11 @@ namespace SecurityManagement
                 Logger.LogExceptionEncrypted(ex);
                 Logger.LogWarning(ex.Message);
                 msg = "ERROR - " + ex.Message;
-                errorOccured = true;
+                errorOccurred = true;
             }
             finally
             {
-                if (errorOccured)
+                if (errorOccurred)
                 {
                     msg += Environment.NewLine;
                     Logger.LogWarningEncrypted(msg);
@@ -302,9 +302,9 @@ namespace SecurityManagement
                 Logger.LogExceptionEncrypted(ex);
             }
 
-            if (int.TryParse(stringValue, out int retrycount))
+            if (int.TryParse(stringValue, out int value))
             {
-                return retrycount;
+                return value;
             }
             else
             {

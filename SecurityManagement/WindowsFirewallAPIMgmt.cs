@@ -447,12 +447,12 @@ namespace SecurityManagement
                 string portMsg;
                 var cloudPort = GetCloudConnectionPort(webServiceUrl, out portMsg);
                 var customUserPort = Common.GetCaltetiaSecServiceConfigValue(Constants.ConfigKey.UserSpecificPort);
-                var strForamtedCustomerPort = Logger.IsIntern && !string.IsNullOrWhiteSpace(customUserPort)
+                var strFormattedCustomerPort = Logger.IsIntern && !string.IsNullOrWhiteSpace(customUserPort)
                                                   ? customUserPort
                                                   : GetUserPortForCloudConnection(cloudPort);
 
                 if (
-                    !AddOrRenewRule(g.bl(1062753006), FSO_CALTETIA_OUTBOUND_DESCRIPTION, strForamtedCustomerPort,
+                    !AddOrRenewRule(g.bl(1062753006), FSO_CALTETIA_OUTBOUND_DESCRIPTION, strFormattedCustomerPort,
                         FSO_CALTETIA_REMOTE_ADDRESSES, NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_OUT,
                         NET_FW_ACTION_.NET_FW_ACTION_BLOCK, true))
                 {
@@ -630,12 +630,12 @@ namespace SecurityManagement
             try
             {
                 // All CALTETIA outbound rules in one list
-                var outboundFireWollRuleList = new List<string>
+                var outboundFireWallRuleList = new List<string>
                                                    {g.bl(1062753006), g.bl(1062753010), g.bl(1062752974)};
 
                 var allSuccess = true;
 
-                foreach (var outboundFireWallRuleName in outboundFireWollRuleList)
+                foreach (var outboundFireWallRuleName in outboundFireWallRuleList)
                 {
                     allSuccess &= SetRuleActiv(outboundFireWallRuleName, enable);
                 }
@@ -718,8 +718,7 @@ namespace SecurityManagement
 
             lock (netFwPolicy2)
             {
-                var rules = netFwPolicy2.Rules;
-                return rules;
+                return netFwPolicy2.Rules;
             }
         }
 
@@ -917,10 +916,10 @@ namespace SecurityManagement
 
             configValue = CaltetiaCryptography.DecryptFromString(configValue);
 
-            bool strDecodedValue;
-            if (!string.IsNullOrWhiteSpace(configValue) && bool.TryParse(configValue, out strDecodedValue))
+            bool decodedValue;
+            if (!string.IsNullOrWhiteSpace(configValue) && bool.TryParse(configValue, out decodedValue))
             {
-                return strDecodedValue;
+                return decodedValue;
             }
             return false;
         }
