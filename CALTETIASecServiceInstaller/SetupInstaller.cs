@@ -135,7 +135,7 @@ namespace CALTETIASecServiceInstaller
             string webserviceMessage = null;
             bool webserviceResult;
 
-            string licenceServerspMessage = null;
+            string licenceServerMessage = null;
             bool licenceServerResult;
 
             try
@@ -143,7 +143,7 @@ namespace CALTETIASecServiceInstaller
                 if (!string.IsNullOrWhiteSpace(installDir)) {
                     // set the passed settings
                     webserviceResult = Common.SetConfigValue(Common.GetCaltetiaSecServiceConfig(installDir), Constants.ConfigKey.WebserviceUrl, webserviceUrl, ref webserviceMessage);
-                    licenceServerResult = Common.SetConfigValue(Common.GetCaltetiaSecServiceConfig(installDir), Constants.ConfigKey.LicenceServerUrl, licenceServerUrl, ref licenceServerspMessage);
+                    licenceServerResult = Common.SetConfigValue(Common.GetCaltetiaSecServiceConfig(installDir), Constants.ConfigKey.LicenceServerUrl, licenceServerUrl, ref licenceServerMessage);
 
                     if (!(webserviceResult & licenceServerResult)) // error
                     {
@@ -153,7 +153,7 @@ namespace CALTETIASecServiceInstaller
 
                         // log error message
                         SetupLogger.WriteLog(popupMessage);
-                        SetupLogger.WriteTestOrEncryptedLog(webserviceMessage + licenceServerspMessage);
+                        SetupLogger.WriteTestOrEncryptedLog(webserviceMessage + licenceServerMessage);
                     }
                     else // success => check the passed settings
                     {
